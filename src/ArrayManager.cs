@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Diagnostics;
 using System.Collections;
+using System.Threading;
 
 namespace Agilent.Common.MemoryManager
 {
@@ -63,6 +64,10 @@ namespace Agilent.Common.MemoryManager
         /// manager of the same T, across unrelated root arrays too.
         /// </summary>
         private static int _peakNextIndex;
+        /// <summary>
+        /// The Uid last given to a manager of this T; raised with Interlocked.Increment.
+        /// </summary>
+        private static long _lastUid;
         private readonly T[] _largeArray;
         private readonly ArrayManager<T> _parent;
         private readonly int _offset;
@@ -312,12 +317,23 @@ namespace Agilent.Common.MemoryManager
             // until it creates a child of its own.
             _maxNextIndex = _largeArray.Length;
 
-            // Uid and StackTrace are only given placeholder values here; nothing shown sets them
-            // to anything else.
-            Uid = -1L;
-            StackTrace = string.Empty;
+            // Uid is unique among the managers of this T, starting at 1, and StackTrace is where
+            // this manager was created.
+            Uid = Interlocked.Increment(ref _lastUid);
+            StackTrace = Environment.StackTrace;
 
             Segments = new List<ArraySegmentEx<T>>();
+
+            // Entries whose manager has been collected are pruned before adding, as GetSubArray
+            // prunes SubArrays.
+            lock (AllManagers) {
+                for(int i = AllManagers.Count - 1; i >= 0; i--) {
+                    if(AllManagers[i].Target == null) {
+                        AllManagers.RemoveAt(i);
+                    }
+                }
+                AllManagers.Add(new WeakReference(this, false));
+            }
         }
 
         /// <summary>

@@ -40,6 +40,17 @@ namespace Agilent.Common.MemoryManager
 
             this.Parent = parentArrayManager;
             this.SubArrays = new List<WeakReference>();
+
+            // Entries whose segment has been collected are pruned before adding, as in GetSubArray.
+            lock (AllSegments)
+            {
+                for (int i = AllSegments.Count - 1; i >= 0; i--)
+                {
+                    if (AllSegments[i].Target == null)
+                        AllSegments.RemoveAt(i);
+                }
+                AllSegments.Add(new WeakReference(this, false));
+            }
         }
 
         #region methods
