@@ -114,7 +114,10 @@ namespace MemoryManager.Tests
             yield return new object[] { new string[] { "a" }, new string[] { "a" } };
         }
 
-        /// <summary>Job 12, through a segment's CopyFrom and CopyTo.</summary>
+        /// <summary>
+        /// Job 12, through a segment's CopyFrom and CopyTo; the unsupported pair (int to string)
+        /// is in the job 7 test.
+        /// </summary>
         [Theory]
         [MemberData(nameof(Conversions))]
         public void Copies_ConvertBetweenTheSupportedTypes<TSource>(TSource[] source, Array expected)
@@ -126,14 +129,6 @@ namespace MemoryManager.Tests
             segment.CopyTo(actual, 0);
 
             Assert.Equal(expected, actual);
-        }
-
-        [Fact]
-        public void Copies_RejectANumericPairOutsideTheTable()
-        {
-            ArraySegmentEx<int> segment = new ArrayManager<int>(new int[2]).GetSegment(1);
-
-            Assert.Throws<ArrayTypeMismatchException>(() => segment.CopyFrom(new[] { 1L }));
         }
     }
 }
