@@ -257,8 +257,8 @@ namespace Agilent.Common.MemoryManager
         public ArrayManager(T[] theArray, int minCapacityToReserve) : this(theArray, null, minCapacityToReserve) { }
 
         /// <summary>
-        /// Guards _nextIndex, _maxNextIndex and Segments of this instance only; child creation uses
-        /// _largeArray.SyncRoot instead, so the two paths do not share a lock.
+        /// Guards _nextIndex, _maxNextIndex and Segments of this instance; child creation takes the
+        /// parent's lock, so it cannot interleave with the parent's allocations.
         /// </summary>
         private object _lock = new object();
 
@@ -279,23 +279,24 @@ namespace Agilent.Common.MemoryManager
                 // Children never receive their own array; theArray is null on this path and every
                 // level shares the root's storage.
                 _largeArray = _parent._largeArray;		// reuse parent's larger array
-                lock(_largeArray.SyncRoot) {
+                lock(_parent._lock) {
                     // The parent keeps at least its reserved range, or more if it has already
                     // allocated past it, e.g. offset 0, reserve 100 and nextIndex 40 give 100,
                     // while nextIndex 150 gives 150.
                     int parentNewMaxNextIndex = Math.Max(_parent._offset + _parent._reservedCapacity, _parent._nextIndex);
                     // Uses >= so at least one element must remain beyond the child's reserve, e.g.
-                    // length 200, parent end 100 and reserve 100 throws.
-                    if(parentNewMaxNextIndex + _reservedCapacity >= _largeArray.Length) {
+                    // parent limit 200, parent end 100 and reserve 100 throws.
+                    if(parentNewMaxNextIndex + _reservedCapacity >= _parent._maxNextIndex) {
                         throw new InsufficientSizeException(
-                            string.Format("ArrayManager<{0}>.Constructor: _parent._offset={1}, _parent._reservedCapacity={2}, _parent._nextIndex={3}, parentNewMaxNextIndex={4}, _reservedCapacity={5}, _largeArray.Length={6}",
-                            typeof(T).ToString(), _parent._offset, _parent._reservedCapacity, _parent._nextIndex, parentNewMaxNextIndex, _reservedCapacity, _largeArray.Length));
+                            string.Format("ArrayManager<{0}>.Constructor: _parent._offset={1}, _parent._reservedCapacity={2}, _parent._nextIndex={3}, parentNewMaxNextIndex={4}, _reservedCapacity={5}, _parent._maxNextIndex={6}",
+                            typeof(T).ToString(), _parent._offset, _parent._reservedCapacity, _parent._nextIndex, parentNewMaxNextIndex, _reservedCapacity, _parent._maxNextIndex));
                     }
-                    // The parent is capped here, so the child owns everything from this index to
-                    // the end of the array.
+                    // The parent is capped here, so the child owns everything from this index up to
+                    // the parent's old limit: the end of the array, or the start of an earlier child.
+                    _maxNextIndex = _parent._maxNextIndex;
                     _parent._maxNextIndex = parentNewMaxNextIndex;
-                    // Each new child starts where the parent's range now ends, so siblings created
-                    // later get the same offset unless the parent grew between them.
+                    // Each new child starts where the parent's range now ends, so a later sibling
+                    // fits only in space that the parent has freed below an earlier one.
                     _offset = _parent._maxNextIndex;
                 }
             } else {
@@ -308,14 +309,14 @@ namespace Agilent.Common.MemoryManager
                         typeof(T).ToString(), _reservedCapacity, _largeArray.Length));
                 }
                 _offset = 0;
+                // A root's limit is the array end; a child's was set above, so its range runs from
+                // _offset to that limit until it creates a child of its own.
+                _maxNextIndex = _largeArray.Length;
             }
             _nextIndex = _offset;
             if(_peakNextIndex < _nextIndex) {
                 _peakNextIndex = _nextIndex;
             }
-            // The child's own limit is the array end, so its range runs from _offset to the end
-            // until it creates a child of its own.
-            _maxNextIndex = _largeArray.Length;
 
             // Uid is unique among the managers of this T, starting at 1, and StackTrace is where
             // this manager was created.

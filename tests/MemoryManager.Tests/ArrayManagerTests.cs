@@ -84,6 +84,8 @@ namespace MemoryManager.Tests
             Assert.Equal(30, child.Offset);
             Assert.Equal(20, root.RemainingLength);
             Assert.Throws<InsufficientSizeException>(() => root.GetSegment(21));
+            // A second child would overlap the first: the root has freed nothing below it.
+            Assert.Throws<InsufficientSizeException>(() => root.GetArrayManager());
 
             ArraySegmentEx<double> childSegment = child.GetSegment(5);
             Assert.Equal(30, childSegment.InnerLowerBound);
@@ -100,6 +102,12 @@ namespace MemoryManager.Tests
 
             Assert.Equal(12, root.GetArrayManager().Offset);
             Assert.Equal(0, root.RemainingLength);
+
+            // A sibling takes only the space the root freed below the first child.
+            root.ClearSegments();
+            ArrayManager<double> sibling = root.GetArrayManager();
+            Assert.Equal(5, sibling.Offset);
+            Assert.Equal(7, sibling.RemainingLength);
         }
 
         /// <summary>Job 4.</summary>
