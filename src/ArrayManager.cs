@@ -559,15 +559,16 @@ namespace Agilent.Common.MemoryManager
 
                 // Step 1. Remove the invalid specified segments and obtain the sorted-order list of segments
                 SortedList<int, ArraySegmentEx<T>> segments = new SortedList<int,ArraySegmentEx<T>>(Segments.Count);
-                // Segments of another parent or of zero length are dropped without compaction;
-                // everything else is keyed by its start, which must be unique or SortedList.Add
+                // Targets of another parent or of zero length are dropped without compaction.
+                // Other zero-length segments hold no data and stay where they are, since they may
+                // share a start with the next segment; every key must be unique or SortedList.Add
                 // throws.
                 foreach(ArraySegmentEx<T> seg in Segments) {
                     bool isTarget = segmentsToClear.Contains(seg);
 
                     if(isTarget && (!ReferenceEquals(seg.Parent, this) || seg.MaxLength == 0)) {
                         removelist.Add(seg);
-                    } else {
+                    } else if(seg.MaxLength > 0) {
                         segments.Add(seg.InnerLowerBound, seg);
                     }
                 }
@@ -585,9 +586,9 @@ namespace Agilent.Common.MemoryManager
                             removelist.Add(seg);
                         }
                         else if(tmpNextIndex < seg.InnerLowerBound) {
-                            // Only Length elements are copied, since data past Length is not kept,
-                            // but the slot still advances by the full MaxLength.
-                            Array.Copy(_largeArray, seg.InnerLowerBound, _largeArray, tmpNextIndex, seg.Length);
+                            // The whole MaxLength slot is copied, so data past a shrunk Length comes
+                            // back when the segment grows again.
+                            Array.Copy(_largeArray, seg.InnerLowerBound, _largeArray, tmpNextIndex, seg.MaxLength);
                             int shift = tmpNextIndex - seg.InnerLowerBound;
                             // Sub-arrays that view into this segment are shifted by the same
                             // amount first, so their data stays aligned with the moved data.

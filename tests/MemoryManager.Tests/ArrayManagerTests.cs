@@ -120,8 +120,10 @@ namespace MemoryManager.Tests
             ArraySegmentEx<int> b = manager.GetSegment(5);
             ArraySegmentEx<int> c = manager.GetSegment(8);
             c.CopyFrom(new[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+            c.Resize(3);
 
             manager.ClearSegment(b);
+            c.Resize(8);
 
             Assert.Equal(10, c.InnerLowerBound);
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 8 }, c.ToArray());
@@ -130,6 +132,13 @@ namespace MemoryManager.Tests
             Assert.Equal(2, manager.Count);
             Assert.Equal(0, b.Length);
             Assert.Null(b.Parent);
+
+            // A zero-length segment starts where the next one does.
+            manager.GetSegment(0);
+            ArraySegmentEx<int> d = manager.GetSegment(2);
+            manager.ClearSegment(c);
+            Assert.Equal(10, d.InnerLowerBound);
+            Assert.Equal(12, manager.UsedLength);
 
             Assert.Throws<ArgumentNullException>(() => manager.ClearSegments(null));
         }
