@@ -257,12 +257,12 @@ namespace Agilent.Common.MemoryManager
         /// </summary>
         public void CopyFrom(Array sourceArray)
         {
-            this.CopyFrom(sourceArray, 0, 0, sourceArray.Length, true);
+            this.CopyFrom(sourceArray, 0, 0, sourceArray == null ? 0 : sourceArray.Length, true);
         }
 
         public void CopyFrom(Array sourceArray, int destinationIndex)
         {
-            this.CopyFrom(sourceArray, 0, destinationIndex, sourceArray.Length, false);
+            this.CopyFrom(sourceArray, 0, destinationIndex, sourceArray == null ? 0 : sourceArray.Length, false);
         }
 
         public void CopyFrom(Array sourceArray, int sourceIndex, int destinationIndex, int length)
