@@ -120,6 +120,7 @@ namespace MemoryManager.Tests
             ArraySegmentEx<int> b = manager.GetSegment(5);
             ArraySegmentEx<int> c = manager.GetSegment(8);
             c.CopyFrom(new[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+            // Data past a shrunk Length moves with the segment and comes back when it grows.
             c.Resize(3);
 
             manager.ClearSegment(b);
