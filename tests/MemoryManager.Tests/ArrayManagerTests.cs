@@ -8,7 +8,7 @@ namespace MemoryManager.Tests
     public class ArrayManagerTests
     {
         /// <summary>
-        /// Job 1. PeakUsedLength is shared by every manager of one T, so no other test uses long.
+        /// PeakUsedLength is shared by every manager of one T, so no other test uses long.
         /// </summary>
         [Fact]
         public void GetSegment_PartitionsTheArrayInOrder()
@@ -48,7 +48,6 @@ namespace MemoryManager.Tests
             Assert.StartsWith("Requested size is larger than the available size. - ", e.Message);
         }
 
-        /// <summary>Job 2.</summary>
         [Fact]
         public void AllocSegment_FillsNewAndClearedSegmentsAndKeepsLiveOnes()
         {
@@ -73,7 +72,6 @@ namespace MemoryManager.Tests
             Assert.Throws<ArgumentNullException>(() => manager.AllocSegment(null, 5));
         }
 
-        /// <summary>Job 3.</summary>
         [Fact]
         public void GetArrayManager_StartsWhereTheParentRangeEnds()
         {
@@ -110,7 +108,6 @@ namespace MemoryManager.Tests
             Assert.Equal(7, sibling.RemainingLength);
         }
 
-        /// <summary>Job 4.</summary>
         [Fact]
         public void ClearSegment_MovesLaterSegmentsDownWithTheirData()
         {
@@ -176,7 +173,6 @@ namespace MemoryManager.Tests
             Assert.Equal(5, child.UsedLength);
         }
 
-        /// <summary>Job 5.</summary>
         [Fact]
         public void ResetAndClearData_ZeroOnlyTheirOwnRange()
         {

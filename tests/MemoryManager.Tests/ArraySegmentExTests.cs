@@ -7,7 +7,6 @@ namespace MemoryManager.Tests
 {
     public class ArraySegmentExTests
     {
-        /// <summary>Job 6.</summary>
         [Fact]
         public void Segment_WorksAsAnArrayOfItsSlice()
         {
@@ -45,7 +44,6 @@ namespace MemoryManager.Tests
             Assert.Equal(6, segment.Length);
         }
 
-        /// <summary>Job 7.</summary>
         [Fact]
         public void CopyToAndCopyFrom_ConvertAndResize()
         {
@@ -74,7 +72,6 @@ namespace MemoryManager.Tests
             Assert.Throws<ArrayTypeMismatchException>(() => source.CopyTo(new string[2], 0));
         }
 
-        /// <summary>Job 8.</summary>
         [Fact]
         public void SubArray_ViewsAndFollowsItsSegment()
         {
@@ -115,8 +112,8 @@ namespace MemoryManager.Tests
         }
 
         /// <summary>
-        /// Job 12, through a segment's CopyFrom and CopyTo; the unsupported pair (int to string)
-        /// is in the job 7 test.
+        /// Through a segment's CopyFrom and CopyTo; the unsupported pair (int to string) is in
+        /// CopyToAndCopyFrom_ConvertAndResize.
         /// </summary>
         [Theory]
         [MemberData(nameof(Conversions))]

@@ -16,7 +16,6 @@ namespace MemoryManager.Tests
             }
         }
 
-        /// <summary>Job 13.</summary>
         [Fact]
         public void ManagersAndSegments_AreRegisteredWithTheirUids()
         {

@@ -12,7 +12,6 @@ namespace MemoryManager.Tests
             return array.ToArray().Select(node => node.Length).ToArray();
         }
 
-        /// <summary>Job 9.</summary>
         [Fact]
         public void SpannedArray_KeepsItsElementsInSmallNodes()
         {
@@ -37,7 +36,6 @@ namespace MemoryManager.Tests
             Assert.Throws<ArgumentOutOfRangeException>(() => new SpannedArray<int>(-1));
         }
 
-        /// <summary>Job 10.</summary>
         [Fact]
         public void Resize_KeepsDataAndReusesFullNodes()
         {
@@ -59,7 +57,6 @@ namespace MemoryManager.Tests
             Assert.Throws<ArgumentOutOfRangeException>(() => array.Resize(-1));
         }
 
-        /// <summary>Job 11.</summary>
         [Fact]
         public void Copies_CrossNodesAndConvert()
         {
