@@ -4,7 +4,8 @@ using System.Collections.Generic;
 namespace Agilent.Common.MemoryManager
 {
     /// <summary>
-    /// IArraySegmentEx_1.cs
+    /// A resizable view of one slice of a larger array, with copies in and out that convert
+    /// between number types.
     /// </summary>
     /// <typeparam name="T"></typeparam>
     public interface IArraySegmentEx<T> : IList<T>, ICollection<T>, IEnumerable<T>, System.Collections.IEnumerable

@@ -4,7 +4,8 @@ using System.Collections.Generic;
 namespace Agilent.Common.MemoryManager
 {
     /// <summary>
-    /// ISpannedArray_1.cs
+    /// A large array kept as a chain of small nodes, with copies in and out that convert between
+    /// number types.
     /// </summary>
     /// <typeparam name="T"></typeparam>
     public interface ISpannedArray<T> : IList<T>, ICollection<T>, IEnumerable<T>, System.Collections.IEnumerable

@@ -6,7 +6,8 @@ using System.Threading;
 namespace Agilent.Common.MemoryManager
 {
     /// <summary>
-    /// SpannedArrayEx_1 
+    /// A one-dimensional array kept as a chain of nodes, each small enough to stay off the large
+    /// object heap.
     /// </summary>
     /// <typeparam name="T"></typeparam>
     public class SpannedArray<T> : ISpannedArray<T>
