@@ -48,8 +48,7 @@ namespace Agilent.Common.MemoryManager
 				// IndexOutOfRangeException partway through with earlier elements already written,
 				// unlike Array.Copy.
 				for(int s = srcIndex, t = dstIndex; s < limit; s++, t++) {
-					float tmp = f[s];
-					d[t] = tmp;
+					d[t] = f[s];
 				}
 				return;
 			}
@@ -57,8 +56,7 @@ namespace Agilent.Common.MemoryManager
 				int[] i = (int[])src;
 				float[] f = (float[])dst;
 				for(int s = srcIndex, t = dstIndex; s < limit; s++, t++) {
-					int tmp = i[s];
-					f[t] = tmp;
+					f[t] = i[s];
 				}
 				return;
 			}
@@ -66,8 +64,7 @@ namespace Agilent.Common.MemoryManager
 				int[] i = (int[])src;
 				double[] d = (double[])dst;
 				for(int s = srcIndex, t = dstIndex; s < limit; s++, t++) {
-					int tmp = i[s];
-					d[t] = tmp;
+					d[t] = i[s];
 				}
 				return;
 			}
@@ -75,8 +72,7 @@ namespace Agilent.Common.MemoryManager
 				byte[] b = (byte[])src;
 				int[] i = (int[])dst;
 				for(int s = srcIndex, t = dstIndex; s < limit; s++, t++) {
-					byte tmp = b[s];
-					i[t] = tmp;
+					i[t] = b[s];
 				}
 				return;
 			}
@@ -84,8 +80,7 @@ namespace Agilent.Common.MemoryManager
 				byte[] b = (byte[])src;
 				float[] f = (float[])dst;
 				for(int s = srcIndex, t = dstIndex; s < limit; s++, t++) {
-					byte tmp = b[s];
-					f[t] = tmp;
+					f[t] = b[s];
 				}
 				return;
 			}
@@ -93,8 +88,7 @@ namespace Agilent.Common.MemoryManager
 				byte[] b = (byte[])src;
 				double[] d = (double[])dst;
 				for(int s = srcIndex, t = dstIndex; s < limit; s++, t++) {
-					byte tmp = b[s];
-					d[t] = tmp;
+					d[t] = b[s];
 				}
 				return;
 			}
@@ -104,8 +98,7 @@ namespace Agilent.Common.MemoryManager
 				double[] d = (double[])src;
 				float[] f = (float[])dst;
 				for(int s = srcIndex, t = dstIndex; s < limit; s++, t++) {
-					double tmp = d[s];
-					f[t] = (float)tmp;
+					f[t] = (float)d[s];
 				}
 				return;
 			}
@@ -115,8 +108,7 @@ namespace Agilent.Common.MemoryManager
 				double[] d = (double[])src;
 				int[] i = (int[])dst;
 				for(int s = srcIndex, t = dstIndex; s < limit; s++, t++) {
-					double tmp = d[s];
-					i[t] = (int)tmp;
+					i[t] = (int)d[s];
 				}
 				return;
 			}
@@ -124,8 +116,7 @@ namespace Agilent.Common.MemoryManager
 				float[] f = (float[])src;
 				int[] i = (int[])dst;
 				for(int s = srcIndex, t = dstIndex; s < limit; s++, t++) {
-					float tmp = f[s];
-					i[t] = (int)tmp;
+					i[t] = (int)f[s];
 				}
 				return;
 			}
