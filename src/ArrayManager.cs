@@ -412,7 +412,7 @@ namespace Agilent.Common.MemoryManager
             lock(_lock) {
                 // A segment already attached to this manager's array is returned unchanged instead
                 // of taking new space, provided it is registered and its length matches.
-                if(segmentToAllocate.InnerArray() == _largeArray && (object)segmentToAllocate.Parent == (object)this) { // reuse this segment
+                if(segmentToAllocate.InnerArray() == _largeArray && segmentToAllocate.Parent == this) { // reuse this segment
                     bool isContained = false;
                     foreach(ArraySegmentEx<T> e in Segments) {
                         if(ReferenceEquals(e, segmentToAllocate)) {
@@ -644,7 +644,6 @@ namespace Agilent.Common.MemoryManager
                     ShiftSubArraysInnerLowerBound(subArray, shift);
                     subArray.InnerLowerBound += shift;
                 }
-                subArray = null;
             }
         }
 

@@ -132,7 +132,7 @@ namespace Agilent.Common.MemoryManager
 
         public void CopyTo(T[] destinationArray, int destinationIndex)
         {
-            this.CopyTo((Array)destinationArray, 0, destinationIndex, _length);
+            this.CopyTo(destinationArray, 0, destinationIndex, _length);
         }
 
         public void CopyTo(Array destinationArray, int destinationIndex)
@@ -365,8 +365,7 @@ namespace Agilent.Common.MemoryManager
         
         int IList<T>.IndexOf(T item)
         {
-            int result = -1;
-            return result;
+            return -1;
         }
         void IList<T>.Insert(int index, T item)
         {
@@ -441,8 +440,7 @@ namespace Agilent.Common.MemoryManager
                 {
                     ArraySegmentEx<T> subArr = this.SubArrays[i].Target as ArraySegmentEx<T>;
                     if (subArr != null)
-                        (subArr).Disconnect();
-                    subArr = null;
+                        subArr.Disconnect();
                 }
                 _array = null;
                 _offset = 0;

@@ -620,9 +620,7 @@ namespace Agilent.Common.MemoryManager
         #region IList<T> members
         int System.Collections.Generic.IList<T>.IndexOf(T item)
         {
-            int returnValue = -1;
-
-            return returnValue;
+            return -1;
         }
 
         void System.Collections.Generic.IList<T>.Insert(int index, T item)
