@@ -350,8 +350,8 @@ namespace Agilent.Common.MemoryManager
 		/// To resolve this expcetion, you should specify the larger value for the constructor of this object.
         /// </exception>
 		public ArraySegmentEx<T> GetSegment(int maxLength) {
-            ArraySegmentEx<T> dummy = new ArraySegmentEx<T>();
-            return AllocSegment(dummy, maxLength);
+            ArraySegmentEx<T> segment = new ArraySegmentEx<T>();
+            return AllocSegment(segment, maxLength);
         }
 
         /// <summary>
@@ -577,8 +577,8 @@ namespace Agilent.Common.MemoryManager
                 // end of the previous one, e.g. segments at 0 (len 10), 10 (len 5) and 15 (len 8)
                 // with the middle one cleared move the last to 10 and end with _nextIndex 18.
                 int tmpNextIndex = _offset;
-                foreach(KeyValuePair<int, ArraySegmentEx<T>> newSegment in segments) {
-                    ArraySegmentEx<T> seg = newSegment.Value;
+                foreach(KeyValuePair<int, ArraySegmentEx<T>> entry in segments) {
+                    ArraySegmentEx<T> seg = entry.Value;
                     // The segment's own lock is held while its data and bounds move, so a reader
                     // using SyncRoot never sees half-moved data.
                     lock (seg.SyncRoot) {

@@ -130,10 +130,10 @@ namespace Agilent.Common.MemoryManager
                 return;
             }
 
-            int numNodes = _numNodes - 1;
+            int lastNodeIndex = _numNodes - 1;
             int i;
 
-            for (i = 0; i < numNodes; i++)
+            for (i = 0; i < lastNodeIndex; i++)
             {
                 _sa[i] = new T[_maxElementsInNode];
             }
@@ -141,7 +141,7 @@ namespace Agilent.Common.MemoryManager
             // The last node holds only what is left over. In the example above, 2500 - 2 * 999 =
             // 502.
             int lastNodeLength = _length - (_numNodes - 1) * _maxElementsInNode;
-            _sa[numNodes] = new T[lastNodeLength];
+            _sa[lastNodeIndex] = new T[lastNodeLength];
         }
 
         #endregion
@@ -224,7 +224,7 @@ namespace Agilent.Common.MemoryManager
                         }
                     }
 
-                    //create last Node as resiye;
+                    //create last Node as resized;
                     int lastArrayLength = count - (newNodeNum - 1) * _maxElementsInNode;
                     resized[lastNewNodeIndex] = new T[lastArrayLength];
 
