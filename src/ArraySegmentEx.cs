@@ -163,7 +163,7 @@ namespace Agilent.Common.MemoryManager
                 // The destination's SyncRoot is locked rather than this segment's lock, so writers
                 // into the destination are serialized but reads from this segment are not.
                 System.Threading.Monitor.Enter(destinationArray.SyncRoot, ref doLock);
-                Agilent.Common.MemoryManager.Common.CopyInnerArray(this._array, this._offset + sourceIndex, destinationArray, destinationIndex, length);
+                Common.CopyInnerArray(this._array, this._offset + sourceIndex, destinationArray, destinationIndex, length);
             }
             finally
             {
@@ -236,7 +236,7 @@ namespace Agilent.Common.MemoryManager
 
                 // The target index is shifted by the destination's InnerLowerBound because the
                 // destination's InnerArray is the whole storage, not just its slice.
-                Agilent.Common.MemoryManager.Common.CopyInnerArray(
+                Common.CopyInnerArray(
                     this._array, 
                     this._offset + sourceIndex, 
                     destinationArray.InnerArray(), 
@@ -311,7 +311,7 @@ namespace Agilent.Common.MemoryManager
                         this.Resize(destinationIndex + length);
                     }
                 }
-                Agilent.Common.MemoryManager.Common.CopyInnerArray(sourceArray, sourceIndex, this._array, this._offset + destinationIndex, length);
+                Common.CopyInnerArray(sourceArray, sourceIndex, this._array, this._offset + destinationIndex, length);
             }
             finally
             {
